@@ -39,9 +39,11 @@ public class SmiCollector : BaseCollectorPlugin
     private readonly TimeSpan _smiOccurrenceOffloadInterval = TimeSpan.FromMinutes(30);
     private readonly SemaphoreSlim _oneOffloadAtATime = new(1, 1);
     private readonly Dictionary<ItemId, Queue<CollectionDatatypeItem<SmiOccurrence>>> _eventQueues = new();
+    private readonly IAgent _agent;
 
     public SmiCollector(IAgent agent) : base(LogId)
     {
+        _agent = agent;
     }
 
     private async Task<ICommonPlatformServices?> GetCpsAsync()
