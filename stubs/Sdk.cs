@@ -13,11 +13,11 @@ namespace Torritix.TechHub.Common.Attributes
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public class DtpPluginAttribute(string id, string name, string description) : Attribute
+    public class DtpPluginAttribute : Attribute
     {
-        public string Id { get; } = id;
-        public string Name { get; } = name;
-        public string Description { get; } = description;
+        public DtpPluginAttribute(string id, string name, string description)
+        {
+        }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
