@@ -41,6 +41,7 @@ public class SmiCollectorTests
         var smi = Assert.Single(collector.Collect<SmiOccurrence>(itemId)).Value;
         Assert.Equal(("LegacyDiags", "Get Battery Info - Voltage", "Battery_Primary", SmiTrigger.Wmi, 0x21A3u, 0x0900u),
             (smi.Name, smi.Command, smi.SubCommand, smi.Trigger, smi.Eax, smi.Ebx));
+        Assert.Equal(1006409484, smi.Key);
         Assert.Equal((smi.Name, smi.Command, smi.SubCommand, smi.Trigger, smi.Eax, smi.Ebx, smi.Key),
             (smi.Signature.Name, smi.Signature.Command, smi.Signature.SubCommand, smi.Signature.Trigger,
                 smi.Signature.Eax, smi.Signature.Ebx, smi.Signature.Key));

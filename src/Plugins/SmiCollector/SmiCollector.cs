@@ -257,7 +257,7 @@ public class SmiCollector : BaseCollectorPlugin
             _ => SmiTrigger.Unknown
         };
         
-        var key = (name + command + subCommand).GetHashCode();
+        var key = (name + command + subCommand).Aggregate(17, (hash, c) => unchecked(hash * 31 + c));
 
         _log.Debug($"Registers:\nEAX = 0x{e.Eax:X4}, EBX = 0x{e.Ebx:X4}, ECX = 0x{e.Ecx:X4}, EDX = 0x{e.Edx:X4}\n" +
                    $"{key} => {name}, {command}, {subCommand}\n" +
