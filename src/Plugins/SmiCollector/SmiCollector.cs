@@ -25,7 +25,7 @@ namespace Torritix.TechHub.Plugins;
 /// Collects Software SMI events
 /// </summary>
 [PluginRequires(Id = "{e61d6670-ae2c-4219-b2e8-d7aca45a8efe}", Version = "1.0.0.0")] // CPS
-[DtpPlugin(Id, Name, "Receive and report Software SMI events")]
+[DtpPlugin(Id, Name, Description)]
 public class SmiCollector : BaseCollectorPlugin
 {
     private const string Id = "{ba918785-6c61-44ed-8194-211b2dfd5e82}";
