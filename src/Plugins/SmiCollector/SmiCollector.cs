@@ -53,7 +53,7 @@ public class SmiCollector : BaseCollectorPlugin
             .FirstOrDefault();
         if (cps == null)
         {
-            _log.Fatal($"Could not retrieve CPS plugin!");
+            _log.Fatal("Could not retrieve CPS plugin!");
         }
 
         return cps;
@@ -249,8 +249,7 @@ public class SmiCollector : BaseCollectorPlugin
             }
             : ("Unknown", "Unknown");
 
-        var name1 = e.GetType().Name;
-        var trigger = name1 switch
+        var trigger = e.GetType().Name switch
         {
             nameof(SmiOverWmiEventArgs) => SmiTrigger.Wmi,
             nameof(SmiOverIoctlEventArgs) => SmiTrigger.Ioctl,
