@@ -63,7 +63,7 @@ public class SmiCollector : BaseCollectorPlugin
     /// Invoked when the UE activates us for SMI events
     /// </summary>
     [Activate(typeof(SmiOccurrence))]
-    public async Task ActivateSmiOccurrenceAsync(CancellationToken e)
+    public async Task ActivateSmiOccurrenceAsync(CancellationToken ct)
     {
         // Register for SMI events with CPS
         var cps = await GetCpsAsync();
@@ -77,7 +77,7 @@ public class SmiCollector : BaseCollectorPlugin
     /// Invoked when the UE deactivates us for SMI events
     /// </summary>
     [Deactivate(typeof(SmiOccurrence))]
-    public async Task DeactivateSmiOccurrenceAsync(CancellationToken e)
+    public async Task DeactivateSmiOccurrenceAsync(CancellationToken ct)
     {
         // Unregister from SMI events with CPS
         var cps = await GetCpsAsync();
@@ -337,7 +337,7 @@ public class SmiCollector : BaseCollectorPlugin
                 .Replace(" ", ""));
     }
 
-    // Return an signature for the given SMI occurrence
+    // Return a signature for the given SMI occurrence
     private SmiSignature GetSignature(SmiOccurrence representative)
     {
         return new SmiSignature()
